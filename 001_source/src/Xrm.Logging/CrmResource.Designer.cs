@@ -60,7 +60,7 @@ namespace Xrm.Logging.Resource {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to zalvotra_loggingconfiguration.
+        ///   Looks up a localized string similar to xrmlog_logconfiguration.
         /// </summary>
         internal static string ConfigurationEntityLogicalName {
             get {
@@ -78,7 +78,7 @@ namespace Xrm.Logging.Resource {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to zalvotra_crmerror.
+        ///   Looks up a localized string similar to xrmlog_errorlog.
         /// </summary>
         internal static string CrmErrorEntityLogicalName {
             get {
@@ -96,7 +96,7 @@ namespace Xrm.Logging.Resource {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to &apos;Not Applicable&apos;.
+        ///   Looks up a localized string similar to Message,Message Type,Stack Trace,Source Method,CallerOrigin,Log Time.
         /// </summary>
         internal static string DatabaseLoggingSourceFields {
             get {
@@ -150,7 +150,7 @@ namespace Xrm.Logging.Resource {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to CrmScriptException is raised. Exception occurred when executed form: {0}.
+        ///   Looks up a localized string similar to CrmScriptException is raised. Exception occurred when executed form: {0}{1}{2}{3}{4}.
         /// </summary>
         internal static string GeneralErrorMessageFormat {
             get {
@@ -204,7 +204,7 @@ namespace Xrm.Logging.Resource {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Message : {0}, Type : {1}, Log time : {2}.
+        ///   Looks up a localized string similar to Event Handler : {0}, Source Method : {1}{2}{3}Message : {4}.
         /// </summary>
         internal static string MessageFormat {
             get {
@@ -213,7 +213,7 @@ namespace Xrm.Logging.Resource {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to CrmServicePluginException is raised. Exception occurred when executed {0}.
+        ///   Looks up a localized string similar to CrmServicePluginException is raised. Exception occurred when executed {0}. Entity : {1}, Message : {2}, Stage : {3}, Event Handler : {4}{5}{6}{7}{8}{9}{10}.
         /// </summary>
         internal static string PluginErrorMessageFormat {
             get {

@@ -65,6 +65,36 @@ namespace Xrm.Logging.Tests
         }
 
         [Fact]
+        public void LogErrorInsertsDatabaseRowAndThrows()
+        {
+            var rows = Path.GetTempFileName();
+            var server = new SqlServerStandIn.TdsServer(0, rows);
+            server.Start();
+            var connection = "Data Source=127.0.0.1," + server.Port + ";Initial Catalog=Logs;User ID=logger;Password=secret";
+            var fields = new[] { "Message", "Message Type", "Stack Trace", "Source Method", "CallerOrigin", "Log Time" };
+            this.Configure(4, "<DatabaseLog><ConnectionString>" + Uri.EscapeDataString(connection) + "</ConnectionString><TableName>ErrorLog</TableName>"
+                + string.Concat(fields.Select(f => "<Field Source=\"" + f + "\" Target=\"" + f.Replace(" ", string.Empty) + "\" />")) + "</DatabaseLog>");
+            Exception error;
+            try
+            {
+                throw new InvalidOperationException("database down");
+            }
+            catch (InvalidOperationException ex)
+            {
+                error = ex;
+            }
+
+            Assert.Throws<Exception>(() => TraceHelper.LogError(error, this.service, sourceMethod: "Job.Run"));
+
+            var row = File.ReadAllText(rows).TrimEnd().Split('\t');
+            File.Delete(rows);
+            Assert.Equal("ErrorLog", row[0]);
+            Assert.Contains("<Message>database down</Message>", row[1]);
+            Assert.Equal(new[] { "MessageType=Error", "StackTrace=" + error.StackTrace.Replace("\n", "\\n"), "SourceMethod=Job.Run", "CallerOrigin=General" }, row.Skip(2).Take(4));
+            Assert.StartsWith("LogTime=" + DateTime.Now.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture), row[6]);
+        }
+
+        [Fact]
         public void LogFaultFromGeneralCodeRecordsInnerFaultAndThrows()
         {
             this.Configure(1, null);

@@ -14,7 +14,6 @@ namespace Xrm.Logging.Tests
     /// <summary>
     /// The library's jobs, called as a plug-in, a workflow activity or general code calls them.
     /// </summary>
-    [Collection("CrmHelper")]
     public class TraceHelperTests
     {
         private readonly OrganizationService service = new OrganizationService();

@@ -266,7 +266,7 @@ namespace SqlServerStandIn
             var valuesAt = tokens.FindIndex(t => t.Equals("VALUES", StringComparison.OrdinalIgnoreCase));
             var columns = List(tokens, 3, valuesAt);
             var values = List(tokens, valuesAt + 1, tokens.Count);
-            if (valuesAt < 0 || columns.Count != values.Count)
+            if (columns.Count != values.Count)
             {
                 throw new NotSupportedException("The INSERT must name as many columns as values.");
             }
@@ -290,7 +290,7 @@ namespace SqlServerStandIn
         {
             // A parenthesized, comma-separated list: ( a , b , c )
             var items = new List<string>();
-            if (start < 0 || end <= start + 1 || tokens[start] != "(" || tokens[end - 1] != ")")
+            if (end <= start + 1 || tokens[start] != "(" || tokens[end - 1] != ")")
             {
                 throw new NotSupportedException("Expected a list in parentheses.");
             }

@@ -146,6 +146,10 @@ namespace Xrm.Logging.Tests
             var message = this.ErrorLogs().Single().GetAttributeValue<string>("xrmlog_message");
             Assert.Contains("Stage : Approval", message);
             Assert.Contains("<Message>activity failed</Message>", message);
+
+            Assert.Throws<Exception>(() => TraceHelper.LogError(
+                new InvalidOperationException("no handler"), this.service, null, "Execute", null, context.Object));
+            Assert.Contains("Event Handler : <Not Specified>", this.ErrorLogs().Last().GetAttributeValue<string>("xrmlog_message"));
         }
 
         [Fact]

@@ -64,7 +64,11 @@ namespace RolePrivilegeUtility
                                 {
                                     crmService.Execute(privilegeRequestCreate);
                                 }
-                                catch { }
+                                catch (Exception ex)
+                                {
+                                    Console.Error.WriteLine("Could not add {0} to role {1}: {2}", privilege["name"], role.GetAttributeValue<string>("name"), ex.Message);
+                                    Environment.ExitCode = 1;
+                                }
                                 break;
                             case "prvWritexrmlog_errorlog":
                                 AddPrivilegesRoleRequest privilegeRequestUpdate = new AddPrivilegesRoleRequest
@@ -81,7 +85,11 @@ namespace RolePrivilegeUtility
                                 {
                                     crmService.Execute(privilegeRequestUpdate);
                                 }
-                                catch { }
+                                catch (Exception ex)
+                                {
+                                    Console.Error.WriteLine("Could not add {0} to role {1}: {2}", privilege["name"], role.GetAttributeValue<string>("name"), ex.Message);
+                                    Environment.ExitCode = 1;
+                                }
                                 break;
                             case "prvReadxrmlog_errorlog":
                             case "prvReadxrmlog_logconfiguration":
@@ -99,18 +107,24 @@ namespace RolePrivilegeUtility
                                 {
                                     crmService.Execute(privilegeRequestRead);
                                 }
-                                catch { }
+                                catch (Exception ex)
+                                {
+                                    Console.Error.WriteLine("Could not add {0} to role {1}: {2}", privilege["name"], role.GetAttributeValue<string>("name"), ex.Message);
+                                    Environment.ExitCode = 1;
+                                }
                                 break;
                             default: break;
                         }
                     }
                 }
 
-                Console.WriteLine("Operation Completed...");
+                Console.WriteLine(Environment.ExitCode == 0 ? "Operation Completed..." : "Operation Completed with errors, see above.");
                 Console.Read();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Console.Error.WriteLine("Privileges were not assigned: {0}", ex.Message);
+                Environment.ExitCode = 1;
             }
         }
 

@@ -159,7 +159,7 @@ namespace Xrm.Logging.Tests
             TraceHelper.LogError(new InvalidOperationException("kept quiet"), this.service, passExceptionToUser: false);
             Assert.Single(this.ErrorLogs());
 
-            this.ConfigEntity()["zalvotra_logging"] = false;
+            this.ConfigEntity()["xrmlog_logging"] = false;
             TraceHelper.LogMessage("not logged", this.service);
             TraceHelper.LogError(new InvalidOperationException("not logged"), this.service);
             Assert.Single(this.ErrorLogs());
@@ -199,7 +199,7 @@ namespace Xrm.Logging.Tests
         internal void Configure(int loggingType, string logInfo)
         {
             var config = new Entity("xrmlog_logconfiguration");
-            config["zalvotra_logging"] = true;
+            config["xrmlog_logging"] = true;
             config["LoggingType"] = new OptionSetValue(loggingType);
             config["LogInfo"] = logInfo;
             config["Type"] = "onpremise";

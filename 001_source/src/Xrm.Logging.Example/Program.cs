@@ -17,7 +17,7 @@ namespace Xrm.Logging.Example
             // The CRM host's part: the organization service and its logging configuration record.
             var service = new OrganizationService();
             var config = new Entity("xrmlog_logconfiguration");
-            config["zalvotra_logging"] = true;
+            config["xrmlog_logging"] = true;
             config["LoggingType"] = new OptionSetValue(int.Parse(args[0]));
             config["LogInfo"] = args.Length > 1 ? File.ReadAllText(args[1]) : null;
             config["Type"] = "onpremise";

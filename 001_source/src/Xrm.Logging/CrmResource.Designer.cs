@@ -177,7 +177,7 @@ namespace Xrm.Logging.Resource {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to zalvotra_logging.
+        ///   Looks up a localized string similar to xrmlog_logging.
         /// </summary>
         internal static string LoggingEnabledAttributeName {
             get {

@@ -731,7 +731,7 @@ namespace Xrm.Logging
                     {
                         if (GetLoggingStatusForPluginStep(logger))
                         {
-                            var format = string.Format(
+                            retMessage = string.Format(
                                     CrmResources.MessageFormat,
                                     logger.EventHandler != null
                                         ? logger.EventHandler.FullName
@@ -742,8 +742,6 @@ namespace Xrm.Logging
                                     Environment.NewLine,
                                     Environment.NewLine,
                                     message);
-
-                            retMessage = format;
                         }
                     }
 
@@ -753,7 +751,7 @@ namespace Xrm.Logging
                     {
                         if (GetLoggingStatusForWorkflowStep(logger))
                         {
-                            var format = string.Format(
+                            retMessage = string.Format(
                                     CrmResources.MessageFormat,
                                     logger.EventHandler != null
                                         ? logger.EventHandler.FullName
@@ -764,8 +762,6 @@ namespace Xrm.Logging
                                     Environment.NewLine,
                                     Environment.NewLine,
                                     message);
-
-                            retMessage = format;
                         }
                     }
 

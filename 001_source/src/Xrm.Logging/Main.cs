@@ -144,7 +144,7 @@ namespace Xrm.Logging
         {
             this.logInfo = loggingInfo;
 
-            this.crmType = (CrmValues.CrmTypes)Enum.Parse(typeof(CrmValues.CrmTypes), crmType.ToString(), true);
+            this.crmType = (CrmValues.CrmTypes)crmType;
         }
 
         /// <summary>

@@ -17,13 +17,13 @@ namespace RolePrivilegeUtility
             try
             {
                 //Create Organization Servie Object
-                string _orgService = ConfigurationManager.AppSettings["orgserviceurl"];
+                string _orgServiceUrl = ConfigurationManager.AppSettings["orgserviceurl"];
                 string _userName = ConfigurationManager.AppSettings["username"];
                 string _password = ConfigurationManager.AppSettings["password"];
                 string homeRealmUrl = ConfigurationManager.AppSettings["homerealmurl"];
                 string _installationType = ConfigurationManager.AppSettings["installationtype"];
 
-                IOrganizationService crmService = GetOrganizationService(_userName, _password, _installationType, _orgService, homeRealmUrl);
+                IOrganizationService crmService = GetOrganizationService(_userName, _password, _installationType, _orgServiceUrl, homeRealmUrl);
                 
                 //Fetch privilege to assign to security role
                 QueryExpression query = new QueryExpression("privilege");
